@@ -1,0 +1,17 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty component, usable only as a marker to find objects by type.
+/// </summary>
+public class DefaultGizmoType : MonoBehaviour {
+
+	// Use this for initialization
+	void Start () {
+	
+	}
+	
+	// Update is called once per frame
+	void Update () {
+	
+	}
+}
