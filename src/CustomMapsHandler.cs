@@ -49,7 +49,7 @@ public class CustomMapsHandler : MonoBehaviour
     [SerializeField]
     GameObject mNoMapsFoundText;
     /// <summary>
-    /// Empty until a Steam query completes; OnEnable uses a non-empty array to skip refetching when
+    /// Empty until a search lists maps; OnEnable uses a non-empty array to skip refetching when
     /// returning to this screen.
     /// </summary>
     CustomMapInfo[] mCurrentMapsInGrid = new CustomMapInfo[0];
@@ -134,9 +134,9 @@ public class CustomMapsHandler : MonoBehaviour
         Debug.Log("STEAMWORKS PATH: " + steamWorkShopFolder);
         if (!Directory.Exists(steamWorkShopFolder))
         {
-            // Without a workshop folder only local maps are shown, and mCurrentMapsInGrid stays
-            // empty.
-            PopulateCustomMapGrid(CreateCustomLocalMaps().ToArray());
+            // Without a workshop folder only local maps are shown, kept for sorting and search.
+            mCurrentMapsInGrid = CreateCustomLocalMaps().ToArray();
+            PopulateCustomMapGrid(mCurrentMapsInGrid);
             mSearching = false;
             return;
         }
@@ -161,10 +161,11 @@ public class CustomMapsHandler : MonoBehaviour
                     mapFileInfo = currentFile;
                 }
             }
-            // A workshop folder holding files but no map file aborts the whole search with
-            // mSearching still true.
+            // A workshop folder holding files but no map file aborts the whole search; a later
+            // search can still run.
             if (mapFileInfo == null)
             {
+                mSearching = false;
                 throw new Exception("FileInfo is null! No Map file was found!");
             }
 
@@ -191,10 +192,11 @@ public class CustomMapsHandler : MonoBehaviour
             }
         }
 
-        // With no matching subscribed maps the grid is left cleared, local maps are not shown and
-        // no query is sent.
+        // With no matching subscribed maps only local maps are shown and no query is sent.
         if (subbedMaps.Count == 0)
         {
+            mCurrentMapsInGrid = CreateCustomLocalMaps().ToArray();
+            PopulateCustomMapGrid(mCurrentMapsInGrid);
             mSearching = false;
             return;
         }
@@ -484,7 +486,8 @@ public class CustomMapsHandler : MonoBehaviour
     {
         if (bIOFailure)
         {
-            // An IO failure throws with mSearching still true, blocking later searches.
+            // An IO failure throws; a later search can still run.
+            mSearching = false;
             throw new Exception("BIOFAIL: OnUGCQueryCompleted " + name);
         }
         if (pCallback.m_eResult == EResult.k_EResultOK)
@@ -554,9 +557,9 @@ public class CustomMapsHandler : MonoBehaviour
             Debug.LogError("Callresult: " + pCallback.m_eResult);
             // The handle is released only on this failure path.
             SteamUGC.ReleaseQueryUGCRequest(pCallback.m_handle);
-            // Fallback to local maps only; mCurrentMapsInGrid is not updated, so later sort
-            // changes still use the old list.
-            PopulateCustomMapGrid(CreateCustomLocalMaps().ToArray());
+            // Fallback to local maps only, kept for sorting and search.
+            mCurrentMapsInGrid = CreateCustomLocalMaps().ToArray();
+            PopulateCustomMapGrid(mCurrentMapsInGrid);
         }
     }
 

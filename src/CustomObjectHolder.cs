@@ -1,0 +1,19 @@
+using UnityEngine;
+
+/// <summary>
+/// A loaded custom model and its name, kept lower-cased.
+/// </summary>
+public class CustomObjectHolder
+{
+    private GameObject mObject;
+    private string mObjectName;
+
+    public GameObject P_Object => mObject;
+    public string P_ObjectName => mObjectName;
+
+    public CustomObjectHolder(GameObject obj, string name)
+    {
+        mObject = obj;
+        mObjectName = name.ToLower();
+    }
+}
