@@ -244,8 +244,8 @@ public class CustomMapsHandler : MonoBehaviour
                 {
                     continue;
                 }
-                // Keeps the text before the first dot, so "my.map.ext" yields "my".
-                string name = item.Name.Split('.')[0];
+                // The file name without its extension, so "my.cool.map" yields "my.cool".
+                string name = Path.GetFileNameWithoutExtension(item.Name);
                 string custPath = previeWsSteamWorkShopFolder + "/" + name + "/1.jpg";
 
                 localCustomMaps.Add(new CustomMapInfo(
@@ -531,6 +531,7 @@ public class CustomMapsHandler : MonoBehaviour
                     );
                 customMaps.Add(customMap);
             }
+            SteamUGC.ReleaseQueryUGCRequest(pCallback.m_handle);
 
             // Add local maps.
             List<CustomMapInfo> localMaps = CreateCustomLocalMaps();
@@ -555,7 +556,7 @@ public class CustomMapsHandler : MonoBehaviour
         {
             mSearching = false;
             Debug.LogError("Callresult: " + pCallback.m_eResult);
-            // The handle is released only on this failure path.
+            // The handle is released on this path too.
             SteamUGC.ReleaseQueryUGCRequest(pCallback.m_handle);
             // Fallback to local maps only, kept for sorting and search.
             mCurrentMapsInGrid = CreateCustomLocalMaps().ToArray();

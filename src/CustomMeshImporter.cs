@@ -169,9 +169,12 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                     {
                         throw new Exception("Cannot find Standard shader!");
                     }
-                    foreach (Material currMaterial in currObj.GetComponentsInChildren<Material>(true))
+                    foreach (Renderer currRenderer in currObj.GetComponentsInChildren<Renderer>(true))
                     {
-                        currMaterial.shader = standardShader;
+                        foreach (Material currMaterial in currRenderer.materials)
+                        {
+                            currMaterial.shader = standardShader;
+                        }
                     }
                     mCustomObjectsloaded.Add(new CustomObjectHolder(newGameObject[i], objFile.Directory.Name));
                 }
@@ -282,9 +285,12 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                     {
                         throw new Exception("Cannot find Standard shader!");
                     }
-                    foreach (Material currMaterial in currObj.GetComponentsInChildren<Material>(true))
+                    foreach (Renderer currRenderer in currObj.GetComponentsInChildren<Renderer>(true))
                     {
-                        currMaterial.shader = standardShader;
+                        foreach (Material currMaterial in currRenderer.materials)
+                        {
+                            currMaterial.shader = standardShader;
+                        }
                     }
 
                     CustomObjectHolder customHolder = new CustomObjectHolder(newGameObject[i], objFile.Directory.Name);
@@ -304,7 +310,7 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
 
     /// <summary>
     /// Prevents loading of custom object is allready loaded.
-    /// Destroys old object and returns true.
+    /// Destroys the new object, points its holder at the loaded one and returns true.
     /// </summary>
     /// <param name="customObj"></param>
     /// <returns></returns>
@@ -320,9 +326,10 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
         {
             if (loadedCustomObj.P_ObjectName.Equals(customObj.P_ObjectName))
             {
-                // The duplicate's new GameObject is destroyed, yet the caller has already added
-                // its holder to the returned array.
+                // The duplicate's new GameObject is destroyed; its holder, already in the caller's
+                // returned array, keeps the loaded object instead.
                 Destroy(customObj.P_Object);
+                customObj.P_Object = loadedCustomObj.P_Object;
                 return true;
             }
         }

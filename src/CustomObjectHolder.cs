@@ -8,7 +8,11 @@ public class CustomObjectHolder
     private GameObject mObject;
     private string mObjectName;
 
-    public GameObject P_Object => mObject;
+    public GameObject P_Object
+    {
+        get => mObject;
+        set => mObject = value;
+    }
     public string P_ObjectName => mObjectName;
 
     public CustomObjectHolder(GameObject obj, string name)

@@ -29,9 +29,10 @@ public class DesProj : MonoBehaviour {
 	{
 		
 		framesSinceSpawned++;
-        // Faces opposite the velocity, so the later push along -forward goes along the velocity
-        // direction.
-        transform.rotation = Quaternion.LookRotation(-1 * rig.velocity);
+        // Faces opposite the velocity on the first frame and after the launch, so the heading
+        // outlasts the hold and the push along -forward goes along the spawn velocity.
+        if (framesSinceSpawned < 2 || done)
+            transform.rotation = Quaternion.LookRotation(-1 * rig.velocity);
 
         // Held at rest for the first frames; the launch is a single velocity change of f.
         if (framesSinceSpawned < 5)

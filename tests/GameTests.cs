@@ -40,7 +40,8 @@ public class GameTests
 
         EngineLoop.RunFrame();
         EngineLoop.RunFrame();
-        Assert.Equal(new Vector3(0, 0, -20), projectile.rig.velocity);
+        // Launched along the velocity it was spawned with.
+        Assert.True((projectile.rig.velocity + new Vector3(1, 2, 3).normalized * -20).magnitude < 1e-3f);
         projectile.gameObject.SendMessage("OnCollisionEnter", hit);
         Assert.False(projectile.piece.activeSelf);
         Assert.True(projectile.shards.activeInHierarchy);
@@ -99,6 +100,10 @@ public class GameTests
         Assert.Equal(new[] { "crate", "rock" }, loaded.Select(model => model.P_ObjectName).OrderBy(name => name));
         Assert.True(File.Exists(info.CUSTOM_MODELS_PATH + "/crate/crate.mtl"));
         Assert.False(Directory.Exists(info.CUSTOM_MODELS_PATH + "/rock"));
+
+        // Loaded again, each model is already loaded: the returned holders keep the loaded objects.
+        CustomObjectHolder[] again = scene.Importer.LoadObjectsFromFolder(new DirectoryInfo(Path.Combine(mHome, "map/models")));
+        Assert.All(again, model => Assert.Same(scene.Importer.GetObjectByName(model.P_ObjectName), model.P_Object));
     }
 
     [Fact]
@@ -126,7 +131,7 @@ public class GameTests
     }
 
     [Fact]
-    public void WithoutWorkshopFolderLocalMapsAreListedAndSorted()
+    public void WithoutWorkshopMapsLocalMapsAreListedAndSorted()
     {
         Write("steam.json", "{\"AppId\": 397950, \"User\": 100, \"Items\": []}");
         Write("persistent/Maps/Beta/Beta.map", "beta");
@@ -138,6 +143,12 @@ public class GameTests
         Scene.Settle();
 
         Assert.Equal(new[] { "Alpha", "Beta" }, Cells(scene));
+
+        // A Workshop folder holding only an unsubscribed map still shows the local maps.
+        Write("steamapps/workshop/content/397950/9/Old.map", "old");
+        scene.MapsScreen.SearchForNewMaps();
+        Scene.Settle();
+        Assert.Equal(new[] { "Alpha", "Beta" }, Cells(scene).OrderBy(name => name));
     }
 
     [Fact]
