@@ -108,16 +108,15 @@ public class CustomMapsHandler : MonoBehaviour
         SteamUGC.GetSubscribedItems(public_file_ids, (uint)public_file_ids.Length);
 
 
-        ulong nsid;
-        uint newVal;
+        ulong sizeOnDisk;
+        uint timeStamp;
         for (int idx = 0; idx < public_file_ids.Length; idx++)
         {
             PublishedFileId_t currID = public_file_ids[idx];
-            EItemState res = (EItemState)SteamUGC.GetItemState(public_file_ids[idx]);
 
             // Items that already report install info are skipped; only items without it are queued
             // for download with high priority.
-            if (SteamUGC.GetItemInstallInfo(currID, out nsid, out string pchFolder, 256u, out newVal))
+            if (SteamUGC.GetItemInstallInfo(currID, out sizeOnDisk, out string pchFolder, 256u, out timeStamp))
             {
                 continue;
             }
@@ -209,9 +208,9 @@ public class CustomMapsHandler : MonoBehaviour
         mUGCQueryCompleted.Set(handle);
 
         // Print news found
-        foreach (PublishedFileId_t idArr in subbedMaps)
+        foreach (PublishedFileId_t subbedMap in subbedMaps)
         {
-            Debug.Log("Map in SubbedMap: " + idArr);
+            Debug.Log("Map in SubbedMap: " + subbedMap);
         }
     }
 
@@ -223,19 +222,18 @@ public class CustomMapsHandler : MonoBehaviour
     {
         List<CustomMapInfo> localCustomMaps = new List<CustomMapInfo>();
 
-        string steamWorkShopFolder = levelEditorManager.DefaultFilepath;
-        string previeWsSteamWorkShopFolder = levelEditorManager.DefaultFilepath + "/previews";
+        string localMapsFolder = levelEditorManager.DefaultFilepath;
 
-        if (!Directory.Exists(steamWorkShopFolder))
+        if (!Directory.Exists(localMapsFolder))
         {
             // A missing folder is created and an empty list returned, so a first run shows no
             // local maps.
-            Directory.CreateDirectory(steamWorkShopFolder);
+            Directory.CreateDirectory(localMapsFolder);
             return new List<CustomMapInfo>(0);
         }
 
-        DirectoryInfo workshop = new DirectoryInfo(steamWorkShopFolder + "/");
-        DirectoryInfo[] folders = workshop.GetDirectories();
+        DirectoryInfo localMapsDirectory = new DirectoryInfo(localMapsFolder + "/");
+        DirectoryInfo[] folders = localMapsDirectory.GetDirectories();
         for (int i = 0; i < folders.Length; i++)
         {
             foreach (var item in folders[i].GetFiles())
@@ -246,7 +244,6 @@ public class CustomMapsHandler : MonoBehaviour
                 }
                 // The file name without its extension, so "my.cool.map" yields "my.cool".
                 string name = Path.GetFileNameWithoutExtension(item.Name);
-                string custPath = previeWsSteamWorkShopFolder + "/" + name + "/1.jpg";
 
                 localCustomMaps.Add(new CustomMapInfo(
                     name,
@@ -631,8 +628,7 @@ public class CustomMapsHandler : MonoBehaviour
         AssignCustomMapInfo inf = baseData.selectedObject.GetComponent<AssignCustomMapInfo>();
         if (inf != null)
         {
-            CustomMapInfo mapInfoData = inf.MapInfo;
-            mCurrentlySelectedMap = mapInfoData;
+            mCurrentlySelectedMap = inf.MapInfo;
             FindObjectOfType<SelectedCustomMap>().NewMapSelected(
                 mCurrentlySelectedMap.MapName,
                 mCurrentlySelectedMap.Description,

@@ -32,13 +32,6 @@ namespace Steamworks
         k_EResultOK = 1
     }
 
-    [Flags]
-    public enum EItemState
-    {
-        k_EItemStateSubscribed = 1,
-        k_EItemStateInstalled = 4
-    }
-
     public enum EItemStatistic
     {
         k_EItemStatistic_NumSubscriptions = 0
@@ -209,11 +202,6 @@ namespace Steamworks
                 pvecPublishedFileID[i] = new PublishedFileId_t(SteamAPI.mWorld.Items[i].Id);
             }
             return count;
-        }
-
-        public static uint GetItemState(PublishedFileId_t nPublishedFileID)
-        {
-            return (uint)(Directory.Exists(InstallFolder(nPublishedFileID)) ? EItemState.k_EItemStateSubscribed | EItemState.k_EItemStateInstalled : EItemState.k_EItemStateSubscribed);
         }
 
         public static bool GetItemInstallInfo(PublishedFileId_t nPublishedFileID, out ulong punSizeOnDisk, out string pchFolder, uint cchFolderSize, out uint punTimeStamp)
