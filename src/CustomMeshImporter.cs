@@ -9,13 +9,13 @@ using UnityEngine;
 /// </summary>
 public class CustomMeshImporter : Singleton<CustomMeshImporter>
 {
-    private List<CustomObjectHolder> mCustomObjectsloaded = new List<CustomObjectHolder>();
+    private List<CustomObjectHolder> mCustomObjectsLoaded = new List<CustomObjectHolder>();
 
     public List<CustomObjectHolder> CustomObjectsLoaded
     {
         get
         {
-            return mCustomObjectsloaded;
+            return mCustomObjectsLoaded;
         }
     }
     private const string MODEL_FILE_ENDING = ".obj";
@@ -55,9 +55,9 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
             yield return null;
         }
         DirectoryInfo[] dirInfo = dir.GetDirectories();
-        for (int loopOutcount = 0; loopOutcount < dirInfo.Length; loopOutcount++)
+        for (int folderIndex = 0; folderIndex < dirInfo.Length; folderIndex++)
         {
-            FileInfo[] directoryFiles = dirInfo[loopOutcount].GetFiles();
+            FileInfo[] directoryFiles = dirInfo[folderIndex].GetFiles();
             if (directoryFiles.Length == 0)
             {
                 continue;
@@ -117,11 +117,10 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                     // A failed model is skipped and loading continues with the next folder.
                     continue;
                 }
-                Debug.Log("Loaded objects for dir nr: " + loopOutcount);
+                Debug.Log("Loaded objects for dir nr: " + folderIndex);
 
                 for (int i = 0; i < newGameObject.Length; i++)
                 {
-                    Transform currObj = newGameObject[i].transform;
                     // The shader needs to be reapplied
                     Shader standardShader = Shader.Find("Standard");
                     if (standardShader == null)
@@ -129,10 +128,10 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                         throw new Exception("Cannot find Standard shader!");
                     }
 
-                    Renderer[] materials = newGameObject[i].GetComponentsInChildren<Renderer>();
-                    for (int j = 0; j < materials.Length; j++)
+                    Renderer[] renderers = newGameObject[i].GetComponentsInChildren<Renderer>();
+                    for (int j = 0; j < renderers.Length; j++)
                     {
-                        Material[] loadedMaterials = materials[j].materials;
+                        Material[] loadedMaterials = renderers[j].materials;
                         for (int k = 0; k < loadedMaterials.Length; k++)
                         {
                             // Renderer.materials returns per-renderer instances, so this changes
@@ -142,7 +141,7 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                     }
 
 
-                    mCustomObjectsloaded.Add(new CustomObjectHolder(newGameObject[i], objFile.Directory.Name));
+                    mCustomObjectsLoaded.Add(new CustomObjectHolder(newGameObject[i], objFile.Directory.Name));
                 }
             }
             else
@@ -176,14 +175,14 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                             currMaterial.shader = standardShader;
                         }
                     }
-                    mCustomObjectsloaded.Add(new CustomObjectHolder(newGameObject[i], objFile.Directory.Name));
+                    mCustomObjectsLoaded.Add(new CustomObjectHolder(newGameObject[i], objFile.Directory.Name));
                 }
             }
 
             // NOTE: No yieldreturn here due to large lag spike when chunking.
         }
-        float elapsedTime = (Time.realtimeSinceStartup - timeStamp);
-        Debug.Log("Loading Custom models complete: Took: " + elapsedTime + " Seconds for: " + mCustomObjectsloaded.Count + " Objects");
+        float elapsedTime = Time.realtimeSinceStartup - timeStamp;
+        Debug.Log("Loading Custom models complete: Took: " + elapsedTime + " Seconds for: " + mCustomObjectsLoaded.Count + " Objects");
     }
 
     /// <summary>
@@ -199,12 +198,10 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
 
         List<CustomObjectHolder> customObjects = new List<CustomObjectHolder>();
 
-        string customModelPath = modelFolder.FullName;
-        DirectoryInfo dir = new DirectoryInfo(customModelPath);
-        DirectoryInfo[] dirInfo = dir.GetDirectories();
-        for (int loopOutcount = 0; loopOutcount < dirInfo.Length; loopOutcount++)
+        DirectoryInfo[] dirInfo = modelFolder.GetDirectories();
+        for (int folderIndex = 0; folderIndex < dirInfo.Length; folderIndex++)
         {
-            FileInfo[] directoryFiles = dirInfo[loopOutcount].GetFiles();
+            FileInfo[] directoryFiles = dirInfo[folderIndex].GetFiles();
             if (directoryFiles.Length == 0)
             {
                 continue;
@@ -237,11 +234,10 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                 Debug.Log("Loading materials from: " + mtlPath);
 
                 GameObject[] newGameObject = ObjReader.use.ConvertFile(objPath, true, StandardMaterial, TransparanetMaterial);
-                Debug.Log("Loaded objects for dir nr: " + loopOutcount);
+                Debug.Log("Loaded objects for dir nr: " + folderIndex);
 
                 for (int i = 0; i < newGameObject.Length; i++)
                 {
-                    Transform currObj = newGameObject[i].transform;
                     // The shader needs to be reapplied
                     Shader standardShader = Shader.Find("Standard");
                     if (standardShader == null)
@@ -249,10 +245,10 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                         throw new Exception("Cannot find Standard shader!");
                     }
 
-                    Renderer[] materials = newGameObject[i].GetComponentsInChildren<Renderer>();
-                    for (int j = 0; j < materials.Length; j++)
+                    Renderer[] renderers = newGameObject[i].GetComponentsInChildren<Renderer>();
+                    for (int j = 0; j < renderers.Length; j++)
                     {
-                        Material[] loadedMaterials = materials[j].materials;
+                        Material[] loadedMaterials = renderers[j].materials;
                         for (int k = 0; k < loadedMaterials.Length; k++)
                         {
                             loadedMaterials[k].shader = standardShader;
@@ -263,13 +259,13 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                     customObjects.Add(customHolder);
                     if (!IsAlreadyCustomObjectLoaded(customHolder))
                     {
-                        mCustomObjectsloaded.Add(customHolder);
+                        mCustomObjectsLoaded.Add(customHolder);
                     }
 
                 }
 
                 // Only folders with an .mtl file are copied into the local model folder.
-                CopyDownloadedObjsToLocalModelFolder(dirInfo[loopOutcount]);
+                CopyDownloadedObjsToLocalModelFolder(dirInfo[folderIndex]);
             }
             else
             {
@@ -297,12 +293,12 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
                     customObjects.Add(customHolder);
                     if (!IsAlreadyCustomObjectLoaded(customHolder))
                     {
-                        mCustomObjectsloaded.Add(customHolder);
+                        mCustomObjectsLoaded.Add(customHolder);
                     }
                 }
             }
         }
-        float elapsedTime = (Time.realtimeSinceStartup - timeStamp);
+        float elapsedTime = Time.realtimeSinceStartup - timeStamp;
         Debug.Log("Loading Custom models from map : " + modelFolder.FullName + "  ::complete: Took: " + elapsedTime + " Seconds for: " + customObjects.Count + " Objects");
 
         return customObjects.ToArray();
@@ -318,11 +314,11 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
     {
         // The list is set at construction, so this null check only guards against later
         // reassignment.
-        if (mCustomObjectsloaded == null)
+        if (mCustomObjectsLoaded == null)
         {
             return false;
         }
-        foreach (var loadedCustomObj in mCustomObjectsloaded)
+        foreach (var loadedCustomObj in mCustomObjectsLoaded)
         {
             if (loadedCustomObj.P_ObjectName.Equals(customObj.P_ObjectName))
             {
@@ -360,9 +356,9 @@ public class CustomMeshImporter : Singleton<CustomMeshImporter>
     /// <exception cref="Exception"></exception>
     public GameObject GetObjectByName(string objToSpawn)
     {
-        for (int i = 0; i < mCustomObjectsloaded.Count; i++)
+        for (int i = 0; i < mCustomObjectsLoaded.Count; i++)
         {
-            CustomObjectHolder currObj = mCustomObjectsloaded[i];
+            CustomObjectHolder currObj = mCustomObjectsLoaded[i];
             // Only the requested name is lowercased, so stored names must already be lowercase to
             // match.
             if (objToSpawn.ToLower().Equals(currObj.P_ObjectName))
