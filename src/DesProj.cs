@@ -57,10 +57,10 @@ public class DesProj : MonoBehaviour {
         shards.transform.SetParent(transform.parent);
         piece.SetActive(false);
         shards.SetActive(true);
-        foreach (Rigidbody rigs2 in rigs)
+        foreach (Rigidbody shardRig in rigs)
         {
-            rigs2.velocity = -1 * other.impactForceSum;
+            shardRig.velocity = -1 * other.impactForceSum;
         }
-        GameObject g = (GameObject)Instantiate(Resources.Load("destructionSound"), transform.position, transform.rotation);
+        Instantiate(Resources.Load("destructionSound"), transform.position, transform.rotation);
     }
 }
